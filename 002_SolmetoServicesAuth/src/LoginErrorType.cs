@@ -9,13 +9,13 @@ public enum LoginErrorType
     InvalidCredentials,
     AccountLocked,
     EmailNotConfirmed,
-    ServiceError,
+    ServerError,
 }
 public enum RegistrationErrorType
 {
     None,
-    EmailExists,
+    EmailAlreadyRegistered,
     InvalidEmail,
     WeakPassword,
-    ServiceError
+    ServerError
 }

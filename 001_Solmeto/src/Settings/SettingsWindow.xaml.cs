@@ -8,7 +8,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
 using ManagedCommon;
-using Solmeto.Detection;
 using Solmeto.Helpers;
 using Solmeto.Services.Auth;
 using Solmeto.Services.Auth.Remote;
@@ -266,7 +265,7 @@ public partial class SettingsWindow : System.Windows.Window
         UpdateCheckSpinner.Visibility = System.Windows.Visibility.Visible;
         UpdateCheckResult.Visibility = System.Windows.Visibility.Collapsed;
 
-        await Solmeto.Services.UpdateCheckService.CheckAsync(userTriggered: true);
+        await Solmeto.Services.UpdateCheckService.CheckAsync(isManualCheck: true);
 
         UpdateCheckSpinner.Visibility = System.Windows.Visibility.Collapsed;
         // Only the up-to-date case writes a result line.
@@ -1171,7 +1170,7 @@ public partial class SettingsWindow : System.Windows.Window
         }
 
         // Ctrl, Alt and Shift come from WPF's logical modifier state.
-        var mods = Keyboard.Modifiers;
+        var mods = System.Windows.Input.Keyboard.Modifiers;
         var keyChange = new List<string>();
 
         // Win: also check the physical state of both Win keys.

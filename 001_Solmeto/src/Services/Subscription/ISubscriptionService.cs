@@ -8,6 +8,9 @@ namespace Solmeto.Services.Subscription
         /// </summary>
         Free,
 
+        /// <summary>"Starter" — paid entry plan; has the same features as Pro.</summary>
+        Starter,
+
         /// <summary>"Pro" — paid individual plan. Currently maps to the existing Pro tier.</summary>
         Pro,
 

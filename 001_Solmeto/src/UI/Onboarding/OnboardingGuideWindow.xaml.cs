@@ -100,7 +100,7 @@ namespace Solmeto.UI.Onboarding
             try
             {
                 var settingsUtils = Microsoft.PowerToys.Settings.UI.Library.SettingsUtils.Default;
-                var settings = settingsUtils.GetSettingsOrDefault<Microsoft.PowerToys.Settings.UI.Library.LexiSettings>("Lexi");
+                var settings = settingsUtils.GetSettingsOrDefault<Microsoft.PowerToys.Settings.UI.Library.SolmetoSettings>(nameof(Solmeto));
                 settings.Properties.OnboardingGuideShown = true;
                 settings.Save(settingsUtils);
             }

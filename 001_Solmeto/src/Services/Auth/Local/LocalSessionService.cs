@@ -25,7 +25,7 @@ internal sealed class LocalSessionService : ISessionService
         _tokenService = tokenService;
     }
 
-    public Task<(string AuthToken, DateTimeOffset ExpiresAt)> CreateSessionAsync(string userId, string email, CancellationToken ct = default)
+    public Task<(string Token, DateTimeOffset ExpiresAt)> CreateSessionAsync(string userId, string email, CancellationToken ct = default)
     {
         ct.ThrowIfCancellationRequested();
 
