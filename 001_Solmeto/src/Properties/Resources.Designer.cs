@@ -633,7 +633,7 @@ namespace Solmeto.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to {0} / 10 (resets at midnight).
+        ///   Looks up a localized string similar to {0} / {1} (resets at midnight).
         /// </summary>
         public static string Account_UsageToday {
             get {

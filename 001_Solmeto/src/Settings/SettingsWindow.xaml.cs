@@ -928,7 +928,7 @@ public partial class SettingsWindow : System.Windows.Window
         {
             Logger.LogError("SettingsWindow: failed to save API key", ex);
             // _apiKeyDirty stays true, so Save tries the key again.
-            ApiKeyStatus.Text = Solmeto.Properties.Resources.Status_ErrorSavingKey;
+            ApiKeyStatus.Text = string.Format(Solmeto.Properties.Resources.Status_ErrorSavingKey, ex.Message);
         }
     }
 

@@ -220,7 +220,7 @@ namespace Solmeto.UI
                 Logger.LogError("TranslationPopup unexpected error: " + ex.GetType().Name);
                 // Shows a generic failure so the spinner is hidden even when the error came before
                 // any result was displayed.
-                await Dispatcher.InvokeAsync(() => ShowResult(TranslationResult.Failure(Properties.Resources.Popup_TranslationFailed)));
+                await Dispatcher.InvokeAsync(() => ShowResult(TranslationResult.Failure(string.Format(Properties.Resources.Popup_TranslationFailed, ex.Message))));
             }
         }
 
