@@ -1,0 +1,287 @@
+// Stand-in for the app's backend, in memory on loopback: its API, its website's sign-in pages and
+// the translate endpoint. Billing always answers unpaid (every account is Free; only a test's call
+// to SetTier changes a plan). The translate endpoint translates nothing: it tags the text with the
+// target language and builds alternatives, definitions and examples from the input's words.
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Text.RegularExpressions;
+using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.Hosting.Server.Features;
+using Solmeto.Services.Auth;
+
+namespace GleanApi
+{
+    /// <summary>Builds and runs the stand-in; tests start it in process on a free loopback port.</summary>
+    public sealed class GleanApiHost : IAsyncDisposable
+    {
+        private readonly WebApplication _app;
+        private readonly GleanStore _store;
+
+        private GleanApiHost(WebApplication app, GleanStore store, string baseUrl)
+        {
+            _app = app;
+            _store = store;
+            BaseUrl = baseUrl;
+        }
+
+        /// <summary>The address the server is bound to, e.g. http://127.0.0.1:41234.</summary>
+        public string BaseUrl { get; }
+
+        /// <summary>The stand-in's settings; a test may change one while it runs.</summary>
+        public IConfiguration Settings => _app.Configuration;
+
+        /// <summary>Runs until stopped; honours --urls and other host arguments.</summary>
+        public static async Task RunAsync(string[] args)
+        {
+            var (app, _) = Build(args, null, quiet: false);
+            await app.RunAsync();
+        }
+
+        /// <summary>Starts the stand-in; <paramref name="settings"/> override its configuration keys.</summary>
+        public static async Task<GleanApiHost> StartAsync(string url = "http://127.0.0.1:0", IDictionary<string, string?>? settings = null)
+        {
+            var (app, store) = Build([], settings, quiet: true);
+            app.Urls.Add(url);
+            await app.StartAsync();
+            var addresses = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!;
+            return new GleanApiHost(app, store, addresses.Addresses.First());
+        }
+
+        /// <summary>Sets an account's plan (no HTTP route does) and pushes it to the account's open event streams.</summary>
+        public void SetTier(string email, string tier) => _store.SetTier(email, tier);
+
+        /// <summary>The source texts of the history entries the account has posted, oldest first.</summary>
+        public IReadOnlyList<string> HistoryOf(string email) => _store.HistoryOf(email);
+
+        public async ValueTask DisposeAsync()
+        {
+            await _app.StopAsync();
+            await _app.DisposeAsync();
+        }
+
+        /// <summary>Maps every route; <paramref name="quiet"/> drops the startup lines, which tests do not need.</summary>
+        private static (WebApplication App, GleanStore Store) Build(string[] args, IDictionary<string, string?>? settings, bool quiet)
+        {
+            var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args });
+            builder.Configuration.AddInMemoryCollection(settings ?? new Dictionary<string, string?>());
+            builder.Logging.SetMinimumLevel(LogLevel.Warning).AddFilter("Microsoft.Hosting.Lifetime", quiet ? LogLevel.Warning : LogLevel.Information);
+            var app = builder.Build();
+            var store = new GleanStore();
+            var config = app.Configuration;
+
+            IResult WithUser(HttpRequest request, Func<Account, IResult> handle) =>
+                store.UserOf(request.Headers.Authorization) is { } account ? handle(account) : Results.Unauthorized();
+
+            static string Base(HttpRequest request) => $"{request.Scheme}://{request.Host}";
+
+            // Accounts and tokens.
+            app.MapPost("/api/auth/register", (SignUp body) =>
+            {
+                var (result, token, profile) = store.Register(body.Email ?? string.Empty, body.Password ?? string.Empty, body.DisplayName);
+                var status = result.IsSuccess ? 200 : result.Error == RegistrationErrorType.EmailAlreadyRegistered ? 409 : 400;
+                return Results.Json(new { registration = result, token, profile }, statusCode: status);
+            });
+            app.MapPost("/api/auth/login", (SignUp body) =>
+            {
+                var result = store.Login(body.Email ?? string.Empty, body.Password ?? string.Empty);
+                return Results.Json(result, statusCode: result.IsSuccess ? 200 : 401);
+            });
+            app.MapPost("/api/auth/logout", (HttpRequest req) => WithUser(req, _ =>
+            {
+                store.Revoke(req.Headers.Authorization);
+                return Results.NoContent();
+            }));
+            app.MapGet("/api/auth/me", (HttpRequest req) => WithUser(req, a => Results.Json(store.Profile(a))));
+            app.MapPatch("/api/auth/me", (HttpRequest req, Rename body) => WithUser(req, a =>
+                string.IsNullOrWhiteSpace(body.DisplayName) ? Results.BadRequest() : Results.Json(store.Rename(a, body.DisplayName))));
+            app.MapPost("/api/auth/change-password", (HttpRequest req, PasswordChange body) => WithUser(req, a =>
+                store.ChangePassword(a, body.CurrentPassword ?? string.Empty, body.NewPassword ?? string.Empty) ? Results.NoContent() : Results.BadRequest()));
+            app.MapDelete("/api/auth/account", (HttpRequest req) => WithUser(req, a =>
+            {
+                store.Delete(a);
+                return Results.NoContent();
+            }));
+            app.MapPost("/api/auth/web-session", (HttpRequest req) => WithUser(req, _ =>
+                Results.Json(new { ott = Convert.ToHexString(RandomNumberGenerator.GetBytes(16)) })));
+
+            // Browser sign-in: a bare form binds a token to the state the app polls with.
+            app.MapGet("/api/auth/google", (string? state) => Pages.SignInForm(state, register: false));
+            app.MapGet("/login", (string? state) => Pages.SignInForm(state, register: false));
+            app.MapGet("/register", (string? state) => Pages.SignInForm(state, register: true));
+            app.MapPost("/login", (HttpRequest req) => SubmitAsync(req, store, register: false));
+            app.MapPost("/register", (HttpRequest req) => SubmitAsync(req, store, register: true));
+            app.MapGet("/api/auth/callback", (string? state) =>
+                Results.Json(new { token = string.IsNullOrEmpty(state) ? null : store.SignInToken(state) }));
+
+            // Plan, usage and billing.
+            app.MapGet("/api/subscription", (HttpRequest req) => WithUser(req, a => Results.Json(store.Subscription(a))));
+            app.MapDelete("/api/subscription", (HttpRequest req) => WithUser(req, a =>
+                store.Cancel(a) ? Results.NoContent() : Results.BadRequest()));
+            app.MapGet("/api/subscription/events", (HttpContext ctx) => StreamTierAsync(ctx, store, app.Lifetime.ApplicationStopping));
+            app.MapGet("/api/usage", (HttpRequest req) => WithUser(req, a => Results.Json(store.Usage(a, increment: false))));
+            app.MapPost("/api/usage/increment", (HttpRequest req) => WithUser(req, a => Results.Json(store.Usage(a, increment: true))));
+            app.MapPost("/api/checkout/create-session", (HttpRequest req) => WithUser(req, _ =>
+                Results.Json(new { url = Base(req) + "/checkout" })));
+            app.MapGet("/checkout", () => Pages.Notice("Checkout", "Billing is a stand-in here: no payment is taken and no plan changes."));
+
+            // Settings, history and updates.
+            app.MapGet("/api/config", () =>
+            {
+                var raw = config["MonetizationEnabled"];
+                object value = raw is null ? true : bool.TryParse(raw, out var flag) ? flag : raw;
+                return Results.Json(new { monetizationEnabled = value });
+            });
+            app.MapPost("/api/history", (HttpRequest req, JsonElement body) => WithUser(req, a =>
+            {
+                if (body.ValueKind != JsonValueKind.Object || !body.TryGetProperty("sourceText", out var source) || source.ValueKind != JsonValueKind.String)
+                {
+                    return Results.BadRequest();
+                }
+
+                store.AddHistory(a, source.GetString()!);
+                return Results.NoContent();
+            }));
+            app.MapGet("/api/updates/latest", (HttpRequest req) => Results.Json(new
+            {
+                version = config["LatestVersion"] ?? "1.0.0",
+                downloadUrl = config["DownloadUrl"] ?? Base(req) + "/download",
+            }));
+            app.MapGet("/download", () => Pages.Notice("Download", "Downloads are not part of the stand-in."));
+
+            app.MapGet("/translate_a/single", (HttpRequest req) =>
+            {
+                string? text = req.Query["q"];
+                string? target = req.Query["tl"];
+                string? source = req.Query["sl"];
+                if (string.IsNullOrEmpty(text) || string.IsNullOrEmpty(target))
+                {
+                    return Results.BadRequest();
+                }
+
+                var detected = string.IsNullOrEmpty(source) || source == "auto" ? "en" : source;
+                return Results.Json(TranslateAnswer(text, detected, target, req.Query["dt"].ToArray()));
+            });
+
+            // Any other website page (pricing, account, history, feedback) is only a notice.
+            app.MapFallback((HttpRequest req) => req.Path.StartsWithSegments("/api")
+                ? Results.NotFound()
+                : Pages.Notice("Website page", $"The page {req.Path} is not part of the stand-in."));
+
+            return (app, store);
+        }
+
+        /// <summary>Signs in (or registers) from the posted form and binds the token to the state.</summary>
+        private static async Task<IResult> SubmitAsync(HttpRequest request, GleanStore store, bool register)
+        {
+            if (!request.HasFormContentType)
+            {
+                return Results.BadRequest();
+            }
+
+            var form = await request.ReadFormAsync();
+            string? state = request.Query["state"];
+            var email = form["email"].ToString();
+            var password = form["password"].ToString();
+            string? token;
+            string? error;
+            if (register)
+            {
+                (var result, token, _) = store.Register(email, password, form["displayName"]);
+                error = result.ErrorMessage;
+            }
+            else
+            {
+                var result = store.Login(email, password);
+                (token, error) = (result.AuthToken, result.ErrorMessage);
+            }
+
+            if (token is null)
+            {
+                return Pages.SignInForm(state, register, email, error);
+            }
+
+            if (!string.IsNullOrEmpty(state))
+            {
+                store.BindSignIn(state, token);
+            }
+
+            return Pages.SignedIn(email);
+        }
+
+        /// <summary>Server-sent events: a "data: tier:&lt;Tier&gt;" line each time the account's plan changes.</summary>
+        private static async Task StreamTierAsync(HttpContext ctx, GleanStore store, CancellationToken stopping)
+        {
+            var account = store.UserOf(ctx.Request.Headers.Authorization);
+            if (account is null)
+            {
+                ctx.Response.StatusCode = StatusCodes.Status401Unauthorized;
+                return;
+            }
+
+            var stream = store.OpenTierStream(account);
+            using var stop = CancellationTokenSource.CreateLinkedTokenSource(ctx.RequestAborted, stopping);
+            try
+            {
+                ctx.Response.ContentType = "text/event-stream";
+                ctx.Response.Headers.CacheControl = "no-cache";
+                await ctx.Response.Body.FlushAsync(stop.Token);
+                await foreach (var tier in stream.Reader.ReadAllAsync(stop.Token))
+                {
+                    await ctx.Response.WriteAsync($"data: tier:{tier}\n\n", stop.Token);
+                    await ctx.Response.Body.FlushAsync(stop.Token);
+                }
+            }
+            catch (OperationCanceledException)
+            {
+                // The client left or the stand-in is stopping.
+            }
+            finally
+            {
+                store.CloseTierStream(account, stream);
+            }
+        }
+
+        /// <summary>
+        /// The translate answer as a nested array: [0] segments [translated, source], [2] the source
+        /// language; [5] alternatives (dt=at), [12] definitions (dt=md), [13] examples (dt=ex).
+        /// </summary>
+        private static List<object?> TranslateAnswer(string text, string source, string target, string?[] dt)
+        {
+            var words = Regex.Matches(text, @"\w+").Select(m => m.Value).Distinct(StringComparer.OrdinalIgnoreCase).Take(3).ToList();
+            var answer = new List<object?> { new[] { new object?[] { $"[{target}] {text}", text, null, null, 1 } }, null, source };
+
+            void Put(string part, int index, object value)
+            {
+                if (dt.Contains(part))
+                {
+                    while (answer.Count <= index)
+                    {
+                        answer.Add(null);
+                    }
+
+                    answer[index] = value;
+                }
+            }
+
+            if (words.Count == 0)
+            {
+                return answer;
+            }
+
+            Put("at", 5, new[] { new object?[] { text, null, words.Select(w => new object[] { $"[{target}] {w}", 0, true, false }).ToArray() } });
+            Put("md", 12, new[]
+            {
+                new object[] { "noun", words.Select(w => new object[] { $"Stand-in meaning of \"{w}\".", "stand-in" }).ToArray() },
+                new object[] { "verb", new[] { new object[] { $"To use \"{words[0]}\" (stand-in).", "stand-in" } } },
+            });
+            Put("ex", 13, new[] { words.Select(w => new object[] { $"An example sentence with {w}." }).ToArray() });
+            return answer;
+        }
+
+        private sealed record SignUp(string? Email, string? Password, string? DisplayName);
+
+        private sealed record Rename(string? DisplayName);
+
+        private sealed record PasswordChange(string? CurrentPassword, string? NewPassword);
+    }
+}
