@@ -1,0 +1,113 @@
+using Solmeto.Services.Auth.Remote;
+using Solmeto.Services.Config;
+using Solmeto.Services.Subscription;
+using Solmeto.Services.Subscription.Remote;
+using Xunit;
+
+namespace Solmeto.Tests;
+
+/// <summary>
+/// Jobs 8 and 10: the remote plan state App builds once a token is stored, the account pane's
+/// upgrade check, and the remote config flag.
+/// </summary>
+public class PlanTests
+{
+    [Fact]
+    public async Task FreePlanCountsUsageThenTierEventDeliversPro()
+    {
+        var email = await RemoteAuthTests.SignInNewUserAsync();
+        var service = new StripeSubscriptionService(() => true);
+
+        Assert.Equal(SubscriptionTier.Free, (await service.GetSubscriptionInfoAsync()).Tier);
+        Assert.False(service.HasFeature(Feature.ExtendedTranslation));
+        await service.IncrementTranslationCountAsync();
+        await service.IncrementTranslationCountAsync();
+        var usage = await service.GetUsageSummaryAsync();
+        Assert.Equal(2, usage.TranslationsToday);
+        Assert.Equal(SubscriptionLimits.FreeDailyTranslations, usage.DailyLimit);
+
+        var received = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        using var monitor = new SubscriptionEventMonitor(tier =>
+        {
+            if (tier == "Pro")
+            {
+                received.TrySetResult(tier);
+            }
+
+            return Task.CompletedTask;
+        });
+
+        // The stream connects in the background; the tier is switched until an event arrives.
+        for (var i = 0; i < 40 && !received.Task.IsCompleted; i++)
+        {
+            TestEnvironment.Server.SetTier(email, "Free");
+            TestEnvironment.Server.SetTier(email, "Pro");
+            await Task.WhenAny(received.Task, Task.Delay(250));
+        }
+
+        Assert.Equal("Pro", await received.Task.WaitAsync(TimeSpan.FromSeconds(1)));
+        service.InvalidateCache();
+        Assert.Equal(SubscriptionTier.Pro, (await service.GetSubscriptionInfoAsync()).Tier);
+        Assert.True(service.HasFeature(Feature.ExtendedTranslation));
+        RemoteAuthService.ClearAll();
+    }
+
+    [Fact]
+    public async Task FreeDailyLimitIsOverLimitAndRevokedTokenRaisesTokenRejected()
+    {
+        await RemoteAuthTests.SignInNewUserAsync();
+        var service = new StripeSubscriptionService(() => true);
+        for (var i = 0; i < SubscriptionLimits.FreeDailyTranslations; i++)
+        {
+            await service.IncrementTranslationCountAsync();
+        }
+
+        Assert.True((await service.GetUsageSummaryAsync()).IsOverLimit);
+
+        var rejected = false;
+        service.TokenRejected += () => rejected = true;
+        await new RemoteAuthService().LogoutAsync();
+        service.InvalidateCache();
+        await service.GetSubscriptionInfoAsync();
+        Assert.True(rejected);
+        RemoteAuthService.ClearAll();
+    }
+
+    [Fact]
+    public async Task UpgradeCheckIsFalseForFreeAndTrueOncePro()
+    {
+        var email = await RemoteAuthTests.SignInNewUserAsync();
+        var service = new StripeSubscriptionService(() => true);
+
+        Assert.False(await CheckoutCoordinator.IsUpgradedAsync(service));
+        TestEnvironment.Server.SetTier(email, "Pro");
+        Assert.True(await CheckoutCoordinator.IsUpgradedAsync(service));
+        RemoteAuthService.ClearAll();
+    }
+
+    [Fact]
+    public async Task ConfigFlagIsFetchedAndCached()
+    {
+        var fetched = await AppConfigService.FetchAsync();
+        Assert.True(fetched!.MonetizationEnabled);
+        AppConfigService.SaveCache(fetched);
+        Assert.True(AppConfigService.LoadCached().MonetizationEnabled);
+    }
+
+    [Fact]
+    public async Task NonBooleanFlagGivesNullAndMissingCacheGivesTheDefault()
+    {
+        TestEnvironment.Server.Settings["MonetizationEnabled"] = "maybe";
+        try
+        {
+            Assert.Null(await AppConfigService.FetchAsync());
+        }
+        finally
+        {
+            TestEnvironment.Server.Settings["MonetizationEnabled"] = "true";
+        }
+
+        File.Delete(Path.Combine(ManagedCommon.Constants.SolmetoSettingsPath(), "config.json"));
+        Assert.Same(AppConfig.Default, AppConfigService.LoadCached());
+    }
+}
