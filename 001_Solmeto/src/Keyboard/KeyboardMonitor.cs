@@ -55,16 +55,6 @@ internal sealed class KeyboardMonitor : IDisposable
         }
     }
 
-    // Canonical order, as in the settings window: Win, Ctrl, Alt, Shift, then the key.
-    private static int ModifierOrder(string key) => key switch
-    {
-        "Win" => 0,
-        "Ctrl" => 1,
-        "Alt" => 2,
-        "Shift" => 3,
-        _ => 99,
-    };
-
     // The hook reports left/right virtual keys; the generic ones are listed too.
     private static string? ModifierName(int vk) => vk switch
     {
@@ -119,7 +109,7 @@ internal sealed class KeyboardMonitor : IDisposable
 
         // The key is named through WPF's Key, as the settings window names what it records.
         Key key = KeyInterop.KeyFromVirtualKey(vk);
-        var keys = _heldModifiers.OrderBy(ModifierOrder).ToList();
+        var keys = _heldModifiers.OrderBy(SettingsWindow.ModifierOrder).ToList();
         keys.Add(Helper.GetKeyName((uint)KeyInterop.VirtualKeyFromKey(key)));
         var dispatcher = Application.Current.Dispatcher;
 

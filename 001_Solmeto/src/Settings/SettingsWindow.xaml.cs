@@ -40,7 +40,7 @@ public partial class SettingsWindow : System.Windows.Window
     internal static void PushRecordedKeys(List<string> sortedKeys) => _instance?.ApplyRecordedKeys(sortedKeys);
 
     // Modifier canonical order: Win, Ctrl, Alt, Shift.
-    private static int ModifierOrder(string key) => key switch
+    internal static int ModifierOrder(string key) => key switch
     {
         "Win" => 0,
         "Ctrl" => 1,
