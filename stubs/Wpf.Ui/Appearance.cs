@@ -11,7 +11,6 @@ namespace Wpf.Ui.Appearance
     /// <summary>The theme an application shows.</summary>
     public enum ApplicationTheme
     {
-        Unknown,
         Light,
         Dark,
     }
@@ -19,7 +18,6 @@ namespace Wpf.Ui.Appearance
     /// <summary>The theme Windows is set to for apps.</summary>
     public enum SystemTheme
     {
-        Unknown,
         Light,
         Dark,
     }
@@ -29,8 +27,9 @@ namespace Wpf.Ui.Appearance
     {
         private static SystemTheme? _cached;
 
-        public static SystemTheme GetCachedSystemTheme() => _cached ??= ReadSystemTheme();
+        public static SystemTheme GetCachedSystemTheme() => _cached ?? ReadSystemTheme();
 
+        /// <summary>Reads the choice afresh and caches it.</summary>
         internal static SystemTheme ReadSystemTheme()
         {
             try
