@@ -296,6 +296,7 @@ public partial class App : System.Windows.Application, IDisposable
 
             // Check for application updates.
             UpdateCheckService.CheckAsync(isManualCheck: false);
+            PrimeWpfRenderer();
 
             // Create auth services before login so the check can use them.
             // Dev mode: SOLMETO_DEV_LOCAL_AUTH=1 bypasses the remote backend for local testing.
@@ -380,8 +381,6 @@ public partial class App : System.Windows.Application, IDisposable
                     ShowWelcome();
                 }
             }
-
-            PrimeWpfRenderer();
         }
 
         internal void StartMonitors()

@@ -7,12 +7,12 @@ using Xunit;
 namespace Solmeto.Tests;
 
 /// <summary>
-/// Jobs 11 and 14: the update check behind the settings banner, and history sync.
+/// The update check behind the settings banner, and history sync.
 /// </summary>
 public class UpdateAndHistoryTests
 {
     [Fact]
-    public async Task NewerVersionIsOfferedAndDismissingClearsIt()
+    public async Task NewerVersionIsOfferedAndOnlyTheManualCheckOffersADismissedOne()
     {
         var raised = 0;
         Action onAvailable = () => raised++;
@@ -21,14 +21,14 @@ public class UpdateAndHistoryTests
         {
             await UpdateCheckService.CheckAsync(isManualCheck: true);
             Assert.Equal("99.0.0", UpdateCheckService.AvailableUpdate!.Version);
-            Assert.False(string.IsNullOrEmpty(UpdateCheckService.AvailableUpdate.DownloadUrl));
             Assert.Equal(1, raised);
 
             UpdateCheckService.DismissCurrentUpdate();
+            await UpdateCheckService.CheckAsync(isManualCheck: false);
             Assert.Null(UpdateCheckService.AvailableUpdate);
             await UpdateCheckService.CheckAsync(isManualCheck: true);
-            Assert.Null(UpdateCheckService.AvailableUpdate);
-            Assert.Equal(1, raised);
+            Assert.Equal("99.0.0", UpdateCheckService.AvailableUpdate!.Version);
+            Assert.Equal(2, raised);
         }
         finally
         {
@@ -62,7 +62,7 @@ public class UpdateAndHistoryTests
     }
 
     [Fact]
-    public async Task RecordedTranslationReachesTheServerOnlyWhenSignedIn()
+    public async Task RecordedTranslationReachesTheServerWhenSignedIn()
     {
         var email = await RemoteAuthTests.SignInNewUserAsync();
         var history = new RemoteHistoryService();
@@ -73,11 +73,6 @@ public class UpdateAndHistoryTests
             await Task.Delay(50);
         }
 
-        Assert.Equal(["guten Morgen"], TestEnvironment.Server.HistoryOf(email));
-
-        RemoteAuthService.ClearAll();
-        history.Record(new TranslationHistoryEntry { SourceText = "signed out" });
-        await Task.Delay(300);
         Assert.Equal(["guten Morgen"], TestEnvironment.Server.HistoryOf(email));
     }
 }

@@ -9,23 +9,19 @@ namespace Solmeto.Helpers
     /// </summary>
     public sealed class ThrottledActionInvoker : IThrottledActionInvoker
     {
-        private readonly object _lock = new();
         private DispatcherTimer? _timer;
         private Action? _action;
 
         public void ScheduleAction(Action action, int milliseconds)
         {
-            lock (_lock)
+            Application.Current.Dispatcher.Invoke(() =>
             {
                 _action = action;
-                Application.Current.Dispatcher.Invoke(() =>
-                {
-                    _timer ??= CreateTimer();
-                    _timer.Stop();
-                    _timer.Interval = TimeSpan.FromMilliseconds(milliseconds);
-                    _timer.Start();
-                });
-            }
+                _timer ??= CreateTimer();
+                _timer.Stop();
+                _timer.Interval = TimeSpan.FromMilliseconds(milliseconds);
+                _timer.Start();
+            });
         }
 
         private DispatcherTimer CreateTimer()
@@ -34,13 +30,7 @@ namespace Solmeto.Helpers
             timer.Tick += (_, _) =>
             {
                 timer.Stop();
-                Action? action;
-                lock (_lock)
-                {
-                    action = _action;
-                }
-
-                action?.Invoke();
+                _action?.Invoke();
             };
             return timer;
         }

@@ -20,12 +20,16 @@ namespace ManagedCommon
         /// <summary>Named event a launching runner signals to shut the app down.</summary>
         public static string TerminateSolmetoSharedEvent() => @"Local\Solmeto_TerminateEvent";
 
+        /// <summary>The website's pricing page, where a plan is bought.</summary>
         public static string PricingPageUrl => $"{RemoteAuthService.WebsiteBase}/pricing";
 
+        /// <summary>The website's account page.</summary>
         public static string AccountPageUrl => $"{RemoteAuthService.WebsiteBase}/account";
 
+        /// <summary>The website's page of the account's translation history.</summary>
         public static string HistoryPageUrl => $"{RemoteAuthService.WebsiteBase}/history";
 
+        /// <summary>The website's feedback page.</summary>
         public static string FeedbackPageUrl => $"{RemoteAuthService.WebsiteBase}/feedback";
     }
 }

@@ -921,7 +921,7 @@ namespace Solmeto.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Translated from:.
+        ///   Looks up a localized string similar to Translated from: {0}.
         /// </summary>
         public static string Popup_TranslatedFrom {
             get {

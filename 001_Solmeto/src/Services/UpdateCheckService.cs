@@ -31,8 +31,8 @@ public static class UpdateCheckService
 
     /// <summary>
     /// Asks <c>GET /api/updates/latest</c>. The automatic check (<paramref name="isManualCheck"/>
-    /// false) runs only when the AutoCheckUpdates setting is on. A failure is logged and leaves
-    /// no update.
+    /// false) runs only when the AutoCheckUpdates setting is on and skips a dismissed version; a
+    /// manual check offers it again. A failure is logged and leaves no update.
     /// </summary>
     public static async Task CheckAsync(bool isManualCheck)
     {
@@ -49,7 +49,7 @@ public static class UpdateCheckService
             if (latest is { Version: { } version, DownloadUrl: { Length: > 0 } downloadUrl }
                 && Version.TryParse(version, out var offered)
                 && (current is null || offered > current)
-                && version != _dismissedVersion)
+                && (isManualCheck || version != _dismissedVersion))
             {
                 found = new UpdateInfo(version, downloadUrl);
             }
