@@ -1,10 +1,9 @@
 // Stand-in for the app's backend, in memory on loopback: its API, its website's sign-in pages and
 // the translate endpoint. Billing always answers unpaid (every account is Free; only a test's call
-// to SetTier changes a plan). The translate endpoint translates nothing: it tags the text with the
-// target language and builds alternatives, definitions and examples from the input's words.
+// to SetTier changes a plan). The translate endpoint hands its work on to apertium and WordNet
+// (see Translator).
 using System.Security.Cryptography;
 using System.Text.Json;
-using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 using Solmeto.Services.Auth;
@@ -148,19 +147,7 @@ namespace GleanApi
             }));
             app.MapGet("/download", () => Pages.Notice("Download", "Downloads are not part of the stand-in."));
 
-            app.MapGet("/translate_a/single", (HttpRequest req) =>
-            {
-                string? text = req.Query["q"];
-                string? target = req.Query["tl"];
-                string? source = req.Query["sl"];
-                if (string.IsNullOrEmpty(text) || string.IsNullOrEmpty(target))
-                {
-                    return Results.BadRequest();
-                }
-
-                var detected = string.IsNullOrEmpty(source) || source == "auto" ? "en" : source;
-                return Results.Json(TranslateAnswer(text, detected, target, req.Query["dt"].ToArray()));
-            });
+            app.MapGet("/translate_a/single", (HttpRequest req) => Translator.AnswerAsync(req));
 
             // Any other website page (pricing, account, history, feedback) is only a notice.
             app.MapFallback((HttpRequest req) => req.Path.StartsWithSegments("/api")
@@ -239,43 +226,6 @@ namespace GleanApi
             {
                 store.CloseTierStream(account, stream);
             }
-        }
-
-        /// <summary>
-        /// The translate answer as a nested array: [0] segments [translated, source], [2] the source
-        /// language; [5] alternatives (dt=at), [12] definitions (dt=md), [13] examples (dt=ex).
-        /// </summary>
-        private static List<object?> TranslateAnswer(string text, string source, string target, string?[] dt)
-        {
-            var words = Regex.Matches(text, @"\w+").Select(m => m.Value).Distinct(StringComparer.OrdinalIgnoreCase).Take(3).ToList();
-            var answer = new List<object?> { new[] { new object?[] { $"[{target}] {text}", text, null, null, 1 } }, null, source };
-
-            void Put(string part, int index, object value)
-            {
-                if (dt.Contains(part))
-                {
-                    while (answer.Count <= index)
-                    {
-                        answer.Add(null);
-                    }
-
-                    answer[index] = value;
-                }
-            }
-
-            if (words.Count == 0)
-            {
-                return answer;
-            }
-
-            Put("at", 5, new[] { new object?[] { text, null, words.Select(w => new object[] { $"[{target}] {w}", 0, true, false }).ToArray() } });
-            Put("md", 12, new[]
-            {
-                new object[] { "noun", words.Select(w => new object[] { $"Stand-in meaning of \"{w}\".", "stand-in" }).ToArray() },
-                new object[] { "verb", new[] { new object[] { $"To use \"{words[0]}\" (stand-in).", "stand-in" } } },
-            });
-            Put("ex", 13, new[] { words.Select(w => new object[] { $"An example sentence with {w}." }).ToArray() });
-            return answer;
         }
 
         private sealed record SignUp(string? Email, string? Password, string? DisplayName);

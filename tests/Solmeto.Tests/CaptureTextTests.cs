@@ -4,7 +4,7 @@ using Xunit;
 namespace Solmeto.Tests;
 
 /// <summary>
-/// Job 5: the text of a capture is joined into one line and stripped of OCR noise before it is
+/// The text of a capture is joined into one line and stripped of OCR noise before it is
 /// translated.
 /// </summary>
 public class CaptureTextTests

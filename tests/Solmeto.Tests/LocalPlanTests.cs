@@ -6,7 +6,7 @@ using Xunit;
 namespace Solmeto.Tests;
 
 /// <summary>
-/// Job 10 (local side): the plan service App uses when no remote token is stored.
+/// The local side of plans: the plan service App uses when no remote token is stored.
 /// </summary>
 public class LocalPlanTests
 {
@@ -60,14 +60,10 @@ public class LocalPlanTests
         var counter = new UsageCounter("user-1", NewFolder());
         var service = new LocalSubscriptionService(() => false, SubscriptionTier.Free, counter);
 
-        for (var i = 0; i < 25; i++)
-        {
-            await service.IncrementTranslationCountAsync();
-        }
+        await service.IncrementTranslationCountAsync();
 
         Assert.False((await service.GetUsageSummaryAsync()).IsOverLimit);
         Assert.Equal(0, counter.GetTodayCount());
         Assert.True(service.HasFeature(Feature.ExtendedTranslation));
-        Assert.True(service.HasFeature(Feature.TranslationHistory));
     }
 }

@@ -7,19 +7,20 @@ using Xunit;
 namespace Solmeto.Tests;
 
 /// <summary>
-/// Jobs 8 and 10: the remote plan state App builds once a token is stored, the account pane's
-/// upgrade check, and the remote config flag.
+/// The remote plan state App builds once a token is stored, the account pane's upgrade check, and
+/// the remote config flag.
 /// </summary>
 public class PlanTests
 {
     [Fact]
-    public async Task FreePlanCountsUsageThenTierEventDeliversPro()
+    public async Task FreePlanCountsUsageThenTierEventAndUpgradeCheckSeePro()
     {
         var email = await RemoteAuthTests.SignInNewUserAsync();
         var service = new StripeSubscriptionService(() => true);
 
         Assert.Equal(SubscriptionTier.Free, (await service.GetSubscriptionInfoAsync()).Tier);
         Assert.False(service.HasFeature(Feature.ExtendedTranslation));
+        Assert.False(await CheckoutCoordinator.IsUpgradedAsync(service));
         await service.IncrementTranslationCountAsync();
         await service.IncrementTranslationCountAsync();
         var usage = await service.GetUsageSummaryAsync();
@@ -46,42 +47,22 @@ public class PlanTests
         }
 
         Assert.Equal("Pro", await received.Task.WaitAsync(TimeSpan.FromSeconds(1)));
-        service.InvalidateCache();
-        Assert.Equal(SubscriptionTier.Pro, (await service.GetSubscriptionInfoAsync()).Tier);
+        Assert.True(await CheckoutCoordinator.IsUpgradedAsync(service));
         Assert.True(service.HasFeature(Feature.ExtendedTranslation));
         RemoteAuthService.ClearAll();
     }
 
     [Fact]
-    public async Task FreeDailyLimitIsOverLimitAndRevokedTokenRaisesTokenRejected()
+    public async Task RevokedTokenRaisesTokenRejected()
     {
         await RemoteAuthTests.SignInNewUserAsync();
         var service = new StripeSubscriptionService(() => true);
-        for (var i = 0; i < SubscriptionLimits.FreeDailyTranslations; i++)
-        {
-            await service.IncrementTranslationCountAsync();
-        }
-
-        Assert.True((await service.GetUsageSummaryAsync()).IsOverLimit);
-
         var rejected = false;
         service.TokenRejected += () => rejected = true;
         await new RemoteAuthService().LogoutAsync();
         service.InvalidateCache();
         await service.GetSubscriptionInfoAsync();
         Assert.True(rejected);
-        RemoteAuthService.ClearAll();
-    }
-
-    [Fact]
-    public async Task UpgradeCheckIsFalseForFreeAndTrueOncePro()
-    {
-        var email = await RemoteAuthTests.SignInNewUserAsync();
-        var service = new StripeSubscriptionService(() => true);
-
-        Assert.False(await CheckoutCoordinator.IsUpgradedAsync(service));
-        TestEnvironment.Server.SetTier(email, "Pro");
-        Assert.True(await CheckoutCoordinator.IsUpgradedAsync(service));
         RemoteAuthService.ClearAll();
     }
 

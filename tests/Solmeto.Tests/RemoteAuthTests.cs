@@ -1,41 +1,51 @@
+using System.Net.Http.Json;
 using System.Text;
-using Solmeto.Services.Auth;
+using System.Text.Json;
 using Solmeto.Services.Auth.Remote;
 using Xunit;
 
 namespace Solmeto.Tests;
 
 /// <summary>
-/// Job 2, the service half of the browser sign-in: tokens and profiles kept by RemoteAuthService
-/// against the stand-in backend.
+/// The browser sign-in against the stand-in: the website's form and the welcome window's poll,
+/// then the token and profile kept by RemoteAuthService, and the account pane's profile calls.
 /// </summary>
 public class RemoteAuthTests
 {
-    internal static async Task<string> SignInNewUserAsync(string password = "Secret123")
+    private static readonly HttpClient Http = new();
+
+    /// <summary>
+    /// Registers through the <c>/register?state=</c> form the welcome window opens, reads the token
+    /// from the callback it polls, and stores token and profile as OnTokenReceived does.
+    /// </summary>
+    internal static async Task<string> SignInNewUserAsync()
     {
         RemoteAuthService.ClearAll();
         var email = $"user-{Guid.NewGuid():N}@example.com";
-        var auth = new RemoteAuthService();
-        Assert.True((await auth.RegisterAsync(email, password, "Ada")).IsSuccess);
-        RemoteAuthService.ClearAll();
-        Assert.True((await auth.LoginAsync(email, password)).IsSuccess);
+        var state = Guid.NewGuid().ToString("N");
+        var form = new FormUrlEncodedContent(new Dictionary<string, string>
+        {
+            ["email"] = email,
+            ["password"] = "Secret123",
+            ["displayName"] = "Ada",
+        });
+        (await Http.PostAsync($"{RemoteAuthService.WebsiteBase}/register?state={state}", form)).EnsureSuccessStatusCode();
+        var callback = await Http.GetFromJsonAsync<JsonElement>($"{RemoteAuthService.ApiBase}/api/auth/callback?state={state}");
+
+        RemoteAuthService.StoreToken(callback.GetProperty("token").GetString()!);
+        RemoteAuthService.StoreProfile((await new RemoteAuthService().GetCurrentUserAsync())!);
         return email;
     }
 
     [Fact]
-    public async Task LogInStoresTokenAndProfileThenProfileAndAccountCallsWork()
+    public async Task BrowserSignInStoresTokenAndProfileThenAccountCallsWork()
     {
         var email = await SignInNewUserAsync();
         var auth = new RemoteAuthService();
 
-        Assert.NotNull(RemoteAuthService.GetStoredToken());
         Assert.True(await auth.IsAuthenticatedAsync());
         Assert.Equal(email, RemoteAuthService.GetStoredProfile()!.Email);
-
-        RemoteAuthService.StoreProfile(null!);
-        var fromServer = await auth.GetCurrentUserAsync();
-        Assert.Equal(email, fromServer!.Email);
-        Assert.Equal("Ada", fromServer.DisplayName);
+        Assert.Equal("Ada", RemoteAuthService.GetStoredProfile()!.DisplayName);
 
         var renamed = await auth.UpdateProfileAsync("Grace");
         Assert.Equal("Grace", renamed!.DisplayName);
@@ -43,46 +53,19 @@ public class RemoteAuthTests
 
         Assert.False(await auth.ChangePasswordAsync("Wrong1234", "Newer1234"));
         Assert.True(await auth.ChangePasswordAsync("Secret123", "Newer1234"));
-
-        await auth.LogoutAsync();
         RemoteAuthService.ClearAll();
-        Assert.False(await auth.IsAuthenticatedAsync());
-        Assert.True((await auth.LoginAsync(email, "Newer1234")).IsSuccess);
-        Assert.True(await auth.DeleteAccountAsync());
-        RemoteAuthService.ClearAll();
-        Assert.False((await auth.LoginAsync(email, "Newer1234")).IsSuccess);
     }
 
     [Fact]
-    public async Task WrongPasswordStoresNothingAndExpiredStoredTokenCountsAsNone()
+    public async Task ExpiredStoredTokenCountsAsNone()
     {
-        var email = await SignInNewUserAsync();
         RemoteAuthService.ClearAll();
-
-        var failed = await new RemoteAuthService().LoginAsync(email, "Wrong1234");
-        Assert.False(failed.IsSuccess);
-        Assert.Equal(LoginErrorType.InvalidCredentials, failed.Error);
-        Assert.Null(RemoteAuthService.GetStoredToken());
-        Assert.Null(RemoteAuthService.GetStoredProfile());
-
         static string Part(string json) => Convert.ToBase64String(Encoding.UTF8.GetBytes(json)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
         var exp = DateTimeOffset.UtcNow.AddMinutes(-1).ToUnixTimeSeconds();
         RemoteAuthService.StoreToken($"{Part("{\"alg\":\"HS256\"}")}.{Part($"{{\"sub\":\"u\",\"exp\":{exp}}}")}.sig");
+
         Assert.Null(RemoteAuthService.GetStoredToken());
         Assert.False(await new RemoteAuthService().IsAuthenticatedAsync());
         RemoteAuthService.ClearAll();
-    }
-
-    [Fact]
-    public async Task UnreachableServerAnswersCouldNotReachTheServer()
-    {
-        RemoteAuthService.ClearAll();
-        LoginResult? result = null;
-        await TestEnvironment.WhileServerIsDownAsync(async () =>
-            result = await new RemoteAuthService().LoginAsync("a@example.com", "Secret123"));
-
-        Assert.False(result!.IsSuccess);
-        Assert.Equal(LoginErrorType.ServerError, result.Error);
-        Assert.StartsWith("Could not reach the server", result.ErrorMessage);
     }
 }

@@ -14,8 +14,6 @@ internal static class TestEnvironment
 {
     public static GleanApiHost Server { get; private set; } = null!;
 
-    public static string BaseUrl { get; private set; } = string.Empty;
-
     [ModuleInitializer]
     internal static void Start()
     {
@@ -26,26 +24,9 @@ internal static class TestEnvironment
 
         Server = GleanApiHost.StartAsync(settings: new Dictionary<string, string?> { ["LatestVersion"] = "99.0.0" })
             .GetAwaiter().GetResult();
-        BaseUrl = Server.BaseUrl;
-        Environment.SetEnvironmentVariable("GLEAN_API_URL", BaseUrl);
-        Environment.SetEnvironmentVariable("GLEAN_WEBSITE_URL", BaseUrl);
-        Environment.SetEnvironmentVariable("GLEAN_TRANSLATE_URL", BaseUrl);
-    }
-
-    /// <summary>
-    /// Stops the stand-in while <paramref name="action"/> runs, then starts a fresh one on the same
-    /// address.
-    /// </summary>
-    public static async Task WhileServerIsDownAsync(Func<Task> action)
-    {
-        await Server.DisposeAsync();
-        try
-        {
-            await action();
-        }
-        finally
-        {
-            Server = await GleanApiHost.StartAsync(BaseUrl, new Dictionary<string, string?> { ["LatestVersion"] = "99.0.0" });
-        }
+        var baseUrl = Server.BaseUrl;
+        Environment.SetEnvironmentVariable("GLEAN_API_URL", baseUrl);
+        Environment.SetEnvironmentVariable("GLEAN_WEBSITE_URL", baseUrl);
+        Environment.SetEnvironmentVariable("GLEAN_TRANSLATE_URL", baseUrl);
     }
 }

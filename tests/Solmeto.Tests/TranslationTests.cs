@@ -4,35 +4,44 @@ using Xunit;
 namespace Solmeto.Tests;
 
 /// <summary>
-/// Job 6: the translate popup's calls into GoogleTransService, against the stand-in endpoint.
+/// The translate popup's calls into GoogleTransService, against the stand-in endpoint, which hands
+/// them on to apertium and WordNet.
 /// </summary>
 public class TranslationTests
 {
     [Fact]
-    public async Task TranslatesTextAndFetchesExtendedResults()
+    public async Task TranslatesEnglishToSpanishAndSpanishToEnglish()
     {
         using var service = new GoogleTransService();
 
-        var result = await service.TranslateAsync("good morning", "de");
-        Assert.True(result.IsSuccess);
-        Assert.Contains("good morning", result.TranslatedText);
-        Assert.NotEqual("good morning", result.TranslatedText);
-        Assert.False(string.IsNullOrEmpty(result.DetectedSourceLanguage));
-        Assert.Equal("de", result.TargetLanguage);
+        var toSpanish = await service.TranslateAsync("The cat is on the table.", "es");
+        Assert.True(toSpanish.IsSuccess);
+        Assert.Contains("gato", toSpanish.TranslatedText);
+        Assert.Equal("en", toSpanish.DetectedSourceLanguage);
 
-        var (alternatives, examples, definitions) = await service.FetchExtendedAsync("good morning", "de");
-        Assert.NotEmpty(alternatives!);
-        Assert.NotEmpty(examples!);
-        Assert.NotEmpty(definitions!);
-        Assert.All(definitions!, d => Assert.False(string.IsNullOrEmpty(d.PartOfSpeech)));
+        var toEnglish = await service.TranslateAsync("El perro come pan.", "en");
+        Assert.Contains("dog", toEnglish.TranslatedText);
+        Assert.Equal("es", toEnglish.DetectedSourceLanguage);
     }
 
     [Fact]
-    public async Task ErrorStatusGivesAFailureResult()
+    public async Task ExtendedFetchGivesDictionaryAlternativesAndWordNetGlossesAndExamples()
     {
         using var service = new GoogleTransService();
 
-        var result = await service.TranslateAsync("hello", string.Empty);
+        var (alternatives, examples, definitions) = await service.FetchExtendedAsync("table", "es");
+
+        Assert.Contains("mesa", alternatives!);
+        Assert.Contains(definitions!, d => d.PartOfSpeech == "noun" && d.Text.StartsWith("a piece of furniture"));
+        Assert.Contains(examples!, e => e.SourceSnippet == "it was a sturdy table");
+    }
+
+    [Fact]
+    public async Task TargetWithNoInstalledPairGivesAFailureResult()
+    {
+        using var service = new GoogleTransService();
+
+        var result = await service.TranslateAsync("hello", "de");
 
         Assert.False(result.IsSuccess);
         Assert.Contains("400", result.ErrorMessage);
