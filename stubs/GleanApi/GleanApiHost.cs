@@ -6,7 +6,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
-using Solmeto.Services.Auth;
 
 namespace GleanApi
 {
@@ -37,10 +36,10 @@ namespace GleanApi
         }
 
         /// <summary>Starts the stand-in; <paramref name="settings"/> override its configuration keys.</summary>
-        public static async Task<GleanApiHost> StartAsync(string url = "http://127.0.0.1:0", IDictionary<string, string?>? settings = null)
+        public static async Task<GleanApiHost> StartAsync(IDictionary<string, string?>? settings = null)
         {
             var (app, store) = Build([], settings, quiet: true);
-            app.Urls.Add(url);
+            app.Urls.Add("http://127.0.0.1:0");
             await app.StartAsync();
             var addresses = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!;
             return new GleanApiHost(app, store, addresses.Addresses.First());
@@ -74,17 +73,6 @@ namespace GleanApi
             static string Base(HttpRequest request) => $"{request.Scheme}://{request.Host}";
 
             // Accounts and tokens.
-            app.MapPost("/api/auth/register", (SignUp body) =>
-            {
-                var (result, token, profile) = store.Register(body.Email ?? string.Empty, body.Password ?? string.Empty, body.DisplayName);
-                var status = result.IsSuccess ? 200 : result.Error == RegistrationErrorType.EmailAlreadyRegistered ? 409 : 400;
-                return Results.Json(new { registration = result, token, profile }, statusCode: status);
-            });
-            app.MapPost("/api/auth/login", (SignUp body) =>
-            {
-                var result = store.Login(body.Email ?? string.Empty, body.Password ?? string.Empty);
-                return Results.Json(result, statusCode: result.IsSuccess ? 200 : 401);
-            });
             app.MapPost("/api/auth/logout", (HttpRequest req) => WithUser(req, _ =>
             {
                 store.Revoke(req.Headers.Authorization);
@@ -95,11 +83,6 @@ namespace GleanApi
                 string.IsNullOrWhiteSpace(body.DisplayName) ? Results.BadRequest() : Results.Json(store.Rename(a, body.DisplayName))));
             app.MapPost("/api/auth/change-password", (HttpRequest req, PasswordChange body) => WithUser(req, a =>
                 store.ChangePassword(a, body.CurrentPassword ?? string.Empty, body.NewPassword ?? string.Empty) ? Results.NoContent() : Results.BadRequest()));
-            app.MapDelete("/api/auth/account", (HttpRequest req) => WithUser(req, a =>
-            {
-                store.Delete(a);
-                return Results.NoContent();
-            }));
             app.MapPost("/api/auth/web-session", (HttpRequest req) => WithUser(req, _ =>
                 Results.Json(new { ott = Convert.ToHexString(RandomNumberGenerator.GetBytes(16)) })));
 
@@ -114,8 +97,6 @@ namespace GleanApi
 
             // Plan, usage and billing.
             app.MapGet("/api/subscription", (HttpRequest req) => WithUser(req, a => Results.Json(store.Subscription(a))));
-            app.MapDelete("/api/subscription", (HttpRequest req) => WithUser(req, a =>
-                store.Cancel(a) ? Results.NoContent() : Results.BadRequest()));
             app.MapGet("/api/subscription/events", (HttpContext ctx) => StreamTierAsync(ctx, store, app.Lifetime.ApplicationStopping));
             app.MapGet("/api/usage", (HttpRequest req) => WithUser(req, a => Results.Json(store.Usage(a, increment: false))));
             app.MapPost("/api/usage/increment", (HttpRequest req) => WithUser(req, a => Results.Json(store.Usage(a, increment: true))));
@@ -173,7 +154,7 @@ namespace GleanApi
             string? error;
             if (register)
             {
-                (var result, token, _) = store.Register(email, password, form["displayName"]);
+                (var result, token) = store.Register(email, password, form["displayName"]);
                 error = result.ErrorMessage;
             }
             else
@@ -227,8 +208,6 @@ namespace GleanApi
                 store.CloseTierStream(account, stream);
             }
         }
-
-        private sealed record SignUp(string? Email, string? Password, string? DisplayName);
 
         private sealed record Rename(string? DisplayName);
 

@@ -27,8 +27,6 @@ namespace GleanApi
 
         public DateTimeOffset? RenewsAt { get; set; }
 
-        public DateTimeOffset? CancelsAt { get; set; }
-
         public DateOnly UsageDay { get; set; }
 
         public int UsageCount { get; set; }
@@ -65,17 +63,17 @@ namespace GleanApi
         private readonly Dictionary<string, string> _signIns = new(StringComparer.Ordinal);
 
         /// <summary>Creates the account and signs it in; the token is null when registration fails.</summary>
-        public (RegistrationResult Result, string? Token, UserProfile? Profile) Register(string email, string password, string? displayName)
+        public (RegistrationResult Result, string? Token) Register(string email, string password, string? displayName)
         {
             email = email.Trim();
             if (!EmailPattern.IsMatch(email))
             {
-                return (RegistrationResult.Failure(RegistrationErrorType.InvalidEmail, "Invalid email address."), null, null);
+                return (RegistrationResult.Failure(RegistrationErrorType.InvalidEmail, "Invalid email address."), null);
             }
 
             if (password.Length < 8)
             {
-                return (RegistrationResult.Failure(RegistrationErrorType.WeakPassword, "Password must be at least 8 characters."), null, null);
+                return (RegistrationResult.Failure(RegistrationErrorType.WeakPassword, "Password must be at least 8 characters."), null);
             }
 
             var hash = _hasher.Hash(password);
@@ -83,7 +81,7 @@ namespace GleanApi
             {
                 if (_accounts.ContainsKey(email))
                 {
-                    return (RegistrationResult.Failure(RegistrationErrorType.EmailAlreadyRegistered, "An account with this email already exists."), null, null);
+                    return (RegistrationResult.Failure(RegistrationErrorType.EmailAlreadyRegistered, "An account with this email already exists."), null);
                 }
 
                 var account = new Account
@@ -95,7 +93,7 @@ namespace GleanApi
                     CreatedAt = DateTimeOffset.UtcNow,
                 };
                 _accounts[email] = account;
-                return (RegistrationResult.Success(account.UserId), IssueToken(account), account.ToProfile());
+                return (RegistrationResult.Success(account.UserId), IssueToken(account));
             }
         }
 
@@ -185,22 +183,6 @@ namespace GleanApi
             return true;
         }
 
-        /// <summary>Removes the account, revokes its tokens and ends its event streams.</summary>
-        public void Delete(Account account)
-        {
-            lock (_gate)
-            {
-                _accounts.Remove(account.Email);
-                foreach (var token in _tokens.Where(t => t.Value.Account == account).Select(t => t.Key).ToList())
-                {
-                    _tokens.Remove(token);
-                }
-
-                account.TierStreams.ForEach(s => s.Writer.TryComplete());
-                account.TierStreams.Clear();
-            }
-        }
-
         /// <summary>Binds a browser sign-in to the state the app polls with.</summary>
         public void BindSignIn(string state, string token)
         {
@@ -228,25 +210,8 @@ namespace GleanApi
                     tier = account.Tier,
                     status = account.IsPaid ? "active" : null,
                     renewsAt = account.RenewsAt,
-                    cancelsAt = account.CancelsAt,
                     billingInterval = account.IsPaid ? "monthly" : null,
                 };
-            }
-        }
-
-        /// <summary>Marks a paid plan to end at its renewal date; false for a Free account.</summary>
-        public bool Cancel(Account account)
-        {
-            lock (_gate)
-            {
-                if (!account.IsPaid)
-                {
-                    return false;
-                }
-
-                account.CancelsAt = account.RenewsAt;
-                account.RenewsAt = null;
-                return true;
             }
         }
 
@@ -300,7 +265,6 @@ namespace GleanApi
                 var account = _accounts[email];
                 account.Tier = tier;
                 account.RenewsAt = account.IsPaid ? DateTimeOffset.UtcNow.AddDays(30) : null;
-                account.CancelsAt = null;
                 account.TierStreams.ForEach(s => s.Writer.TryWrite(tier));
             }
         }
