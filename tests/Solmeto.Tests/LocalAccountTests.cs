@@ -38,6 +38,23 @@ public class LocalAccountTests
     }
 
     [Fact]
+    public async Task RegistrationOverAnUnreadableUserFileLeavesTheFileAsItWas()
+    {
+        var auth = CreateAuthService();
+        var email = NewEmail();
+        await auth.RegisterAsync(email, "Secret123", "A");
+        var path = Path.Combine(ManagedCommon.Constants.SolmetoSettingsPath(), "users.json");
+        var saved = File.ReadAllText(path);
+        File.WriteAllText(path, saved[..^2]);
+
+        await Assert.ThrowsAnyAsync<Exception>(() => auth.RegisterAsync(NewEmail(), "Secret123", "B"));
+        Assert.Equal(saved[..^2], File.ReadAllText(path));
+
+        File.WriteAllText(path, saved);
+        Assert.True((await auth.LoginAsync(email, "Secret123")).IsSuccess);
+    }
+
+    [Fact]
     public async Task RegistrationRefusesInvalidEmailWeakPasswordAndTakenEmail()
     {
         var auth = CreateAuthService();

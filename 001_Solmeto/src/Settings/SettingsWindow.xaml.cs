@@ -376,9 +376,9 @@ public partial class SettingsWindow : System.Windows.Window
         }
         else
         {
-            // With no install active, every row still marked busy is cleared and its installed
-            // state re-read.
-            foreach (var row in _langPacks.Where(r => r.IsBusy))
+            // With no install active, every row still marked busy, other than one being
+            // uninstalled, is cleared and its installed state re-read.
+            foreach (var row in _langPacks.Where(r => r.IsBusy && !r.IsUninstalling))
             {
                 row.IsBusy = false;
                 row.IsInstalled = LanguagePackService.IsInstalled(row.Tag);

@@ -538,8 +538,10 @@ namespace Solmeto.UI
         /// </summary>
         protected override void OnClosed(EventArgs e)
         {
-            _dismissCts?.Dispose();
+            // _cts is cancelled first: disposing the linked source unlinks it, and its countdown
+            // would then run on.
             _cts.Cancel();
+            _dismissCts?.Dispose();
             _cts.Dispose();
             base.OnClosed(e);
         }

@@ -132,9 +132,9 @@ namespace Solmeto.Utilities
         {
             WindowCollection windows = System.Windows.Application.Current.Windows;
 
-            // Return closes every overlay; the key, Return included, is then forwarded to each
+            // Escape closes every overlay; the key, Escape included, is then forwarded to each
             // overlay in the collection read above.
-            if (key is System.Windows.Input.Key.Return)
+            if (key is System.Windows.Input.Key.Escape)
             {
                 CloseAllOCROverlays();
             }

@@ -142,6 +142,7 @@ public static class LanguagePackService
                     return new InstallResult { Outcome = InstallOutcome.LaunchFailed, Failed = pending };
                 }
 
+                using var _ = proc;
                 Logger.LogInfo("OCR pack install started for: " + languages);
 
                 // Label the first pack as soon as the subprocess starts instead of waiting for the file.
@@ -236,6 +237,7 @@ public static class LanguagePackService
                     return new UninstallResult { Outcome = UninstallOutcome.LaunchFailed, Failed = pending };
                 }
 
+                using var _ = proc;
                 Logger.LogInfo("OCR pack uninstall started for: " + languages);
 
                 // Uninstall writes no progress file, so this loop only waits for the process to
@@ -387,6 +389,7 @@ public static class LanguagePackService
                 ? Math.Clamp(p, 0, 100)
                 : 0;
 
+            _activeInstallTag = tag;
             _activeInstallPercent = percent;
             progress?.Report(new PackProgress(index, total, tag, percent));
         }

@@ -82,11 +82,11 @@ namespace Solmeto.UI.Auth
 
         private async void ChangeButton_Click(object sender, RoutedEventArgs e)
         {
-            // Reads the PasswordBox values; the toggles and new-password handlers copy typed text
-            // into them.
-            string currentPassword = CurrentPassword.Password;
+            // Reads the box each field shows; the new-password handlers keep its PasswordBox in
+            // sync with the plain box.
+            string currentPassword = _currentVisible ? CurrentPasswordVisible.Text : CurrentPassword.Password;
             string newPassword = NewPassword.Password;
-            string confirmPassword = ConfirmPassword.Password;
+            string confirmPassword = _confirmVisible ? ConfirmPasswordVisible.Text : ConfirmPassword.Password;
 
             if (string.IsNullOrEmpty(currentPassword) || string.IsNullOrEmpty(newPassword))
             {

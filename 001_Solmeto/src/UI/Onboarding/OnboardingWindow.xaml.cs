@@ -110,10 +110,10 @@ namespace Solmeto.UI.Onboarding
                     await Dispatcher.InvokeAsync(() => OnTokenReceived(data.Token));
                     return;
                 }
-                catch (OperationCanceledException)
+                catch (OperationCanceledException) when (ct.IsCancellationRequested)
                 {
                     // Cancellation from a newer sign-in or window close ends polling without
-                    // touching the UI.
+                    // touching the UI; a request that timed out is retried below.
                     return;
                 }
                 catch

@@ -59,7 +59,7 @@ internal sealed class LocalUserStore
         ct.ThrowIfCancellationRequested();
         using (_lock.EnterScope())
         {
-            var data = Load();
+            var data = Load(forWrite: true);
             data.Users.Add(record);
             Save(data);
         }
@@ -95,7 +95,7 @@ internal sealed class LocalUserStore
         ct.ThrowIfCancellationRequested();
         using (_lock.EnterScope())
         {
-            var data = Load();
+            var data = Load(forWrite: true);
             // A record not found by id is not added; the file is still rewritten unchanged.
             var index = data.Users.FindIndex(u => u.UserId == record.UserId);
             if (index >= 0)
@@ -111,9 +111,10 @@ internal sealed class LocalUserStore
 
     /// <summary>
     /// A missing, empty-JSON-null or unreadable file all yield an empty store, so a corrupt file
-    /// behaves as if no users exist.
+    /// behaves as if no users exist; a writer gets the read error instead, so that it does not save
+    /// an empty store over the users it could not read.
     /// </summary>
-    private static UserStoreData Load()
+    private static UserStoreData Load(bool forWrite = false)
     {
         if (!File.Exists(StorePath))
         {
@@ -128,6 +129,11 @@ internal sealed class LocalUserStore
         catch (Exception ex)
         {
             Logger.LogError("Failed to load user store", ex);
+            if (forWrite)
+            {
+                throw;
+            }
+
             return new UserStoreData();
         }
     }
