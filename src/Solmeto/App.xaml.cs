@@ -54,7 +54,7 @@ public partial class App : System.Windows.Application, IDisposable
     private NotifyIcon? _notifyIcon;
     private System.Drawing.Icon? _trayIcon;
     private ToolStripMenuItem? _trayTierItem;
-    private ToolStripMenuItem? _trayGameModeItem;
+    private ToolStripMenuItem? _trayStillImageModeItem;
     private SubscriptionEventMonitor? _subscriptionEventMonitor;
     private DispatcherTimer? _subscriptionRefreshTimer;
 
@@ -554,13 +554,13 @@ public partial class App : System.Windows.Application, IDisposable
             // Starts as a placeholder. Its visibility is re-checked on every menu open, because
             // MonetizationEnabled can change once the remote config arrives.
             _trayTierItem = new ToolStripMenuItem("Plan: …") { Enabled = false, Visible = MonetizationEnabled };
-            _trayGameModeItem = new ToolStripMenuItem(Solmeto.Properties.Resources.Tray_StillImageMode) { CheckOnClick = false };
-            _trayGameModeItem.Click += TrayGameMode_Click;
+            _trayStillImageModeItem = new ToolStripMenuItem(Solmeto.Properties.Resources.Tray_StillImageMode) { CheckOnClick = false };
+            _trayStillImageModeItem.Click += TrayStillImageMode_Click;
 
             var contextMenu = new ContextMenuStrip();
             contextMenu.Opening += TrayMenu_Opening;
             contextMenu.Items.Add(_trayTierItem);
-            contextMenu.Items.Add(_trayGameModeItem);
+            contextMenu.Items.Add(_trayStillImageModeItem);
             contextMenu.Items.Add(new ToolStripSeparator());
             contextMenu.Items.Add(Solmeto.Properties.Resources.Tray_OpenSettings, null, (_, _) => OpenSettingsWindow());
             contextMenu.Items.Add(Solmeto.Properties.Resources.Tray_RestartGuide, null, (_, _) => RestartGuide());
@@ -603,11 +603,11 @@ public partial class App : System.Windows.Application, IDisposable
 
         private void TrayMenu_Opening(object? sender, System.ComponentModel.CancelEventArgs e)
         {
-            // Sync Game Mode checkbox with current setting before showing
-            if (_trayGameModeItem is not null)
+            // Sync the still-image mode checkbox with the current setting before showing
+            if (_trayStillImageModeItem is not null)
             {
                 var settings = SettingsUtils.Default.GetSettingsOrDefault<SolmetoSettings>(nameof(Solmeto));
-                _trayGameModeItem.Checked = settings.Properties.StillImageModeEnabled;
+                _trayStillImageModeItem.Checked = settings.Properties.StillImageModeEnabled;
             }
 
             if (_trayTierItem is not null && MonetizationEnabled)
@@ -628,7 +628,7 @@ public partial class App : System.Windows.Application, IDisposable
             }
         }
 
-        private void TrayGameMode_Click(object? sender, EventArgs e)
+        private void TrayStillImageMode_Click(object? sender, EventArgs e)
         {
             var utils = SettingsUtils.Default;
             var settings = utils.GetSettingsOrDefault<SolmetoSettings>(nameof(Solmeto));
@@ -636,9 +636,9 @@ public partial class App : System.Windows.Application, IDisposable
             settings.Save(utils);
 
             // Update checkbox to reflect new state
-            if (_trayGameModeItem is not null)
+            if (_trayStillImageModeItem is not null)
             {
-                _trayGameModeItem.Checked = settings.Properties.StillImageModeEnabled;
+                _trayStillImageModeItem.Checked = settings.Properties.StillImageModeEnabled;
             }
         }
 

@@ -572,10 +572,10 @@ public partial class SettingsWindow : System.Windows.Window
 
                 if (subInfo.Tier == SubscriptionTier.Free)
                 {
-                    var summary2 = await subscriptionService.GetUsageSummaryAsync();
+                    var usage = await subscriptionService.GetUsageSummaryAsync();
                     // Account_UsageToday takes {0} as today's translations and {1} as the daily
                     // limit.
-                    UsageText.Text = string.Format(Solmeto.Properties.Resources.Account_UsageToday, summary2.TranslationsToday, summary2.DailyLimit);
+                    UsageText.Text = string.Format(Solmeto.Properties.Resources.Account_UsageToday, usage.TranslationsToday, usage.DailyLimit);
                     UsageRow.Visibility = System.Windows.Visibility.Visible;
                     UpgradeButton.Visibility = System.Windows.Visibility.Visible;
                 }

@@ -373,10 +373,10 @@ public static class LanguagePackService
             {
                 return;
             }
-            var ili = parts[0].Split('/');
-            if (ili.Length != 2
-                || !int.TryParse(ili[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out var index)
-                || !int.TryParse(ili[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out var total)
+            var indexAndTotal = parts[0].Split('/');
+            if (indexAndTotal.Length != 2
+                || !int.TryParse(indexAndTotal[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out var index)
+                || !int.TryParse(indexAndTotal[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out var total)
                 || total <= 0)
             {
                 return;
