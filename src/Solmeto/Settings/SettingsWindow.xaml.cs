@@ -131,7 +131,7 @@ public partial class SettingsWindow : System.Windows.Window
         // against.
         PopulateLanguageList();
         PopulateLanguagePacks();
-        var s = _settingsUtils.GetSettingsOrDefault<SolmetoSettings>("Solmeto");
+        var s = _settingsUtils.GetSettingsOrDefault<SolmetoSettings>(SolmetoSettings.ModuleName);
 
         // An empty or whitespace stored shortcut falls back to DefaultShortcut.
         _pendingShortcut = string.IsNullOrWhiteSpace(s.Properties.ActivationShortcut)
@@ -463,7 +463,7 @@ public partial class SettingsWindow : System.Windows.Window
         }
 
         // Guard the configured preference.
-        var preferred = _settingsUtils.GetSettingsOrDefault<SolmetoSettings>("Solmeto")
+        var preferred = _settingsUtils.GetSettingsOrDefault<SolmetoSettings>(SolmetoSettings.ModuleName)
             .Properties.PreferredLanguage;
         // Removing the preferred recognition language, compared ignoring case, gets a stronger
         // warning. A null preference gets the plain one.
@@ -814,7 +814,7 @@ public partial class SettingsWindow : System.Windows.Window
     /// </summary>
     private void RecordHistoryToggle_Changed(object sender, RoutedEventArgs e)
     {
-        var s = _settingsUtils.GetSettingsOrDefault<SolmetoSettings>("Solmeto");
+        var s = _settingsUtils.GetSettingsOrDefault<SolmetoSettings>(SolmetoSettings.ModuleName);
         s.Properties.RecordTranslationHistory = RecordHistoryToggle.IsChecked == true;
         s.Save(_settingsUtils);
     }
@@ -983,7 +983,7 @@ public partial class SettingsWindow : System.Windows.Window
 
     private void SaveButton_Click(object sender, RoutedEventArgs e)
     {
-        var s = _settingsUtils.GetSettingsOrDefault<SolmetoSettings>("Solmeto");
+        var s = _settingsUtils.GetSettingsOrDefault<SolmetoSettings>(SolmetoSettings.ModuleName);
         var p = s.Properties;
 
         // Recording is ended first. _pendingShortcut keeps the last complete combination captured,

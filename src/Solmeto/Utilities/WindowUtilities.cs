@@ -29,7 +29,7 @@ namespace Solmeto.Utilities
 
             Logger.LogInfo("Adding Overlays for each screen");
             // Missing settings or properties fall back to live mode, with no frozen screenshot.
-            bool stillImageMode = SettingsUtils.Default.GetSettingsOrDefault<SolmetoSettings>("Solmeto")?.Properties.StillImageModeEnabled ?? false;
+            bool stillImageMode = SettingsUtils.Default.GetSettingsOrDefault<SolmetoSettings>(SolmetoSettings.ModuleName)?.Properties.StillImageModeEnabled ?? false;
 
             // Launch the OCR overlay on every other monitor, then the primary monitor. This prevents positioning issues with multiple monitors of different scaling
             // https://stackoverflow.com/questions/70768333/how-to-guarantee-the-window-position-in-desktop-bridge-multiple-monitors-with-di

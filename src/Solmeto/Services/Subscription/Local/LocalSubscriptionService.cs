@@ -57,7 +57,7 @@ public sealed class LocalSubscriptionService : ISubscriptionService
         }
 
         var count = _counter.GetTodayCount();
-        var limit = _cachedTier == SubscriptionTier.Free ? 20 : int.MaxValue;
+        var limit = _cachedTier == SubscriptionTier.Free ? SubscriptionLimits.FreeDailyTranslations : int.MaxValue;
         return Task.FromResult(new UsageSummary { TranslationsToday = count, DailyLimit = limit });
     }
 
