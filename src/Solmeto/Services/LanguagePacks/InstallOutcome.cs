@@ -1,8 +1,8 @@
 namespace Solmeto.Services.LanguagePacks;
 
 /// <summary>
-/// Categorises every observable end state of <see cref="IInstallLanguagePackUseCase.InstallAsync"/>
-/// so the web layer can pick the matching SSE event without re-deriving the branching rules.
+/// Categorises every observable end state of <see cref="LanguagePackService.InstallAsync"/>
+/// so callers can pick the matching message without re-deriving the branching rules.
 /// </summary>
 public enum InstallOutcome
 {
@@ -31,8 +31,8 @@ public enum InstallOutcome
     LaunchFailed,
 
     /// <summary>
-    /// <c>LP-Setup.ps1</c> exited 0 and printed one of the three "already installed"
-    /// strings. Maps to the <c>already-configured</c> terminal SSE event.
+    /// Every requested pack was already installed, so <c>install-ocr-languages.ps1</c> was not
+    /// run.
     /// </summary>
     AlreadyInstalled,
 

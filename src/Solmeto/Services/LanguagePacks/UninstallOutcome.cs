@@ -1,7 +1,7 @@
 namespace Solmeto.Services.LanguagePacks;
 
 /// <summary>
-/// Categorises every observable end state of <see cref="IUninstallLanguagePackUseCase.UninstallAsync"/>.
+/// Categorises every observable end state of <see cref="LanguagePackService.UninstallAsync"/>.
 /// </summary>
 public enum UninstallOutcome
 {
@@ -25,8 +25,8 @@ public enum UninstallOutcome
     LaunchFailed,
 
     /// <summary>
-    /// <c>LP-Cleanup.ps1</c> reported success but the language pack was not installed before
-    /// cleanup began. No action was required.
+    /// None of the packs was installed when the call began, so <c>install-ocr-languages.ps1</c>
+    /// was not run. No action was required.
     /// </summary>
     AlreadyNotInstalled,
 }
