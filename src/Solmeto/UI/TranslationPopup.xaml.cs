@@ -448,10 +448,9 @@ namespace Solmeto.UI
 
         private void UpgradeButton_Click(object sender, RoutedEventArgs e)
         {
-            string url = Constants.PricingPageUrl;
             try
             {
-                Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+                Process.Start(new ProcessStartInfo(Constants.PricingPageUrl) { UseShellExecute = true });
             }
             catch (Exception ex)
             {
