@@ -1171,7 +1171,7 @@ public partial class SettingsWindow : System.Windows.Window
 
         // Ctrl, Alt and Shift come from WPF's logical modifier state.
         var mods = System.Windows.Input.Keyboard.Modifiers;
-        var keyChange = new List<string>();
+        var heldModifiers = new List<string>();
 
         // Win: also check the physical state of both Win keys.
         var winHeld = (OSInterop.GetAsyncKeyState(0x5B) & 0x8000) != 0 ||
@@ -1179,27 +1179,27 @@ public partial class SettingsWindow : System.Windows.Window
         // In GetAsyncKeyState, the high bit (0x8000) is set while the key is down.
         if (mods.HasFlag(ModifierKeys.Windows) || winHeld)
         {
-            keyChange.Add("Win");
+            heldModifiers.Add("Win");
         }
 
         if (mods.HasFlag(ModifierKeys.Control))
         {
-            keyChange.Add("Ctrl");
+            heldModifiers.Add("Ctrl");
         }
 
         if (mods.HasFlag(ModifierKeys.Alt))
         {
-            keyChange.Add("Alt");
+            heldModifiers.Add("Alt");
         }
 
         if (mods.HasFlag(ModifierKeys.Shift))
         {
-            keyChange.Add("Shift");
+            heldModifiers.Add("Shift");
         }
 
         // A bare key with no modifier is rejected. The hint is shown, _pendingShortcut is
         // unchanged and recording continues.
-        if (keyChange.Count == 0)
+        if (heldModifiers.Count == 0)
         {
             ShortcutValidationHint.Text = Solmeto.Properties.Resources.General_ShortcutValidation;
             ShortcutValidationHint.Visibility = System.Windows.Visibility.Visible;
@@ -1210,7 +1210,7 @@ public partial class SettingsWindow : System.Windows.Window
 
         // Name of the pressed key from its virtual-key code.
         var kbKey = Helper.GetKeyName((uint)KeyInterop.VirtualKeyFromKey(key));
-        var raw = keyChange.Concat(new[] { kbKey }).ToList();
+        var raw = heldModifiers.Concat(new[] { kbKey }).ToList();
         // The single non-modifier key ranks 99 and sorts last, so Ctrl+Shift+F5 becomes "Ctrl +
         // Shift + F5". Modifiers follow ModifierOrder: Win, Ctrl, Alt, Shift.
         raw.Sort((a, b) => ModifierOrder(a).CompareTo(ModifierOrder(b)));
